@@ -206,3 +206,99 @@ internal sealed class GameLoginWindow : Window
         finally { operation!.Dispose(); operation = null; working = false; if (!lifetime.IsCancellationRequested) { login.IsEnabled = retry.IsEnabled = true; cancel.Visibility = Visibility.Collapsed; } }
     }
 }
+
+internal sealed class GameApp : Application
+{
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        // StartInstaller starts the downloaded exe with these arguments.
+        if (args.Length == 3 && args[0] == "--apply-update")
+        {
+            GameUpdater.ApplyDownloadedUpdate(args[1], args[2]);
+            return;
+        }
+        var app = new GameApp { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        if (new GameLoginWindow(new GameAccessClient()).ShowDialog() != true) return;
+        var host = new GameHost();
+        var window = new GameMainWindow(host);
+        app.ShutdownMode = ShutdownMode.OnMainWindowClose;
+        app.Run(window);
+    }
+}
+
+internal sealed class GameMainWindow : Window
+{
+    private const string BridgeOrigin = "https://app.castmonkey.com";
+    private readonly GameHost host;
+    private readonly System.Windows.Controls.TextBlock status = new() { TextWrapping = TextWrapping.Wrap, FontSize = 14, Margin = new Thickness(0, 0, 0, 12) };
+    private readonly System.Windows.Controls.TextBlock clients = new() { Margin = new Thickness(0, 8, 0, 0) };
+    private readonly System.Windows.Controls.TextBlock stats = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+    private readonly System.Windows.Controls.TextBlock update = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 0), Text = "Suche nach Updates …" };
+
+    public GameMainWindow(GameHost host)
+    {
+        this.host = host;
+        var receiver = host.Receiver;
+        Title = "Dorrotra Spielesammlung XXL";
+        Width = 640; SizeToContent = SizeToContent.Height;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        var panel = new System.Windows.Controls.StackPanel { Margin = new Thickness(24) };
+        Content = panel;
+        panel.Children.Add(status);
+        foreach (var (label, address) in new[] { ("CastMonkey-Webhook", receiver.Url), ("OBS-Browserquelle", receiver.StreamUrl), ("LIVE Studio", receiver.LiveStudioUrl(BridgeOrigin)) })
+        {
+            var row = new System.Windows.Controls.DockPanel { Margin = new Thickness(0, 4, 0, 4) };
+            var copy = new System.Windows.Controls.Button { Content = "Kopieren", Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(8, 0, 0, 0) };
+            copy.Click += (_, _) => Clipboard.SetText(address);
+            System.Windows.Controls.DockPanel.SetDock(copy, System.Windows.Controls.Dock.Right);
+            row.Children.Add(copy);
+            row.Children.Add(new System.Windows.Controls.TextBlock { Text = label + ":", Width = 150, VerticalAlignment = VerticalAlignment.Center });
+            row.Children.Add(new System.Windows.Controls.TextBox { Text = address, IsReadOnly = true, VerticalContentAlignment = VerticalAlignment.Center });
+            panel.Children.Add(row);
+        }
+        panel.Children.Add(clients);
+        panel.Children.Add(stats);
+        panel.Children.Add(update);
+        receiver.StreamClientsChanged += () => Dispatcher.BeginInvoke(Refresh);
+        var timer = new Timer { Interval = TimeSpan.FromSeconds(1) };
+        timer.Tick += (_, _) => Refresh();
+        timer.Start();
+        Refresh();
+        Loaded += async (_, _) => await CheckUpdate();
+        // Closing the window disposes the host, which removes control.dat.
+        Closed += (_, _) => { timer.Stop(); host.Dispose(); };
+    }
+
+    private void Refresh()
+    {
+        var receiver = host.Receiver;
+        var s = receiver.Stats.Snapshot();
+        status.Text = receiver.Status;
+        clients.Text = $"Overlay-Verbindungen: {receiver.StreamClients}";
+        stats.Text = $"Empfangen: {s.Received} · Weitergegeben: {s.Forwarded} · Abgelehnt: {s.Rejected} · Doppelt: {s.Duplicate} · " +
+            $"vom Spiel bestätigt: {s.AckedByGame} · vom Overlay angezeigt: {s.AckedByOverlay}" +
+            (s.LastEventAt is { } at ? $"\nLetztes Ereignis: {at.ToLocalTime():HH:mm:ss}" : "") +
+            (s.LastError is { } error ? $"\nZuletzt: {error}" : "");
+    }
+
+    private async Task CheckUpdate()
+    {
+        try
+        {
+            var release = await GameUpdater.CheckAsync(typeof(GameApp).Assembly.GetName().Version!.ToString(3));
+            if (release is null) { update.Text = "Die Spielesammlung ist aktuell."; return; }
+            update.Text = $"Update {release.Version} verfügbar.";
+            if (MessageBox.Show($"Version {release.Version} ist verfügbar.\n\n{release.Notes}\n\nJetzt herunterladen und installieren?",
+                "Dorrotra Spielesammlung", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+            var path = await GameUpdater.DownloadAsync(release, new Progress<int>(p => update.Text = $"Update wird geladen … {p} %"));
+            GameUpdater.StartInstaller(path, Environment.ProcessPath!, Environment.ProcessId);
+            Application.Current.Shutdown();
+        }
+        catch (Exception x)
+        {
+            update.Text = GameUpdater.FriendlyError(x);
+            GameLog.Write("Update", x.GetType().Name + ": " + x.Message);
+        }
+    }
+}
