@@ -279,6 +279,7 @@ internal sealed class GameMainWindow : Window
         stats.Text = $"Empfangen: {s.Received} · Weitergegeben: {s.Forwarded} · Abgelehnt: {s.Rejected} · Doppelt: {s.Duplicate} · " +
             $"vom Spiel bestätigt: {s.AckedByGame} · vom Overlay angezeigt: {s.AckedByOverlay}" +
             (s.LastEventAt is { } at ? $"\nLetztes Ereignis: {at.ToLocalTime():HH:mm:ss}" : "") +
+            (s.LastSimulationOkAt is { } test ? $"\nTestereignis aus CastMonkey angekommen: {test.ToLocalTime():HH:mm:ss}" : "") +
             (s.LastError is { } error ? $"\nZuletzt: {error}" : "");
     }
 
