@@ -9,7 +9,6 @@ namespace Dorrotra.Games;
 internal sealed partial class CastMonkeyReceiver
 {
     private const int MaxEventBytes = 64 * 1024;
-    private const string NotFound = "{\"error\":\"Nicht gefunden\"}";
 
     public CastMonkeyReceiver(int preferredPort = DefaultPort, int maxEventsPerSecond = 20)
     {
@@ -58,7 +57,7 @@ internal sealed partial class CastMonkeyReceiver
             else if (parts.Length == 4 && parts[1] == "stream" && parts[2] == StreamToken)
                 await HandleStream(stream, method, parts[3], query, cancel);
             else
-                await Reply(stream, 404, NotFound);
+                await Reply(stream, 404, "{\"error\":\"Nicht gefunden\"}");
         }
         catch (Exception ex) when (ex is IOException or SocketException or OperationCanceledException) { }
     }

@@ -98,7 +98,7 @@ internal sealed class GameHost : IDisposable
         lock (gate)
         {
             (lastEvent, eventId) = (fields.Clone(), received.Id);
-            giftImage = giftId is null ? null : GiftTypes.Values.Distinct().Select(x => giftId + "." + x)
+            giftImage = giftId is null ? null : GiftTypes.Values.Select(x => giftId + "." + x)
                 .FirstOrDefault(x => File.Exists(Path.Combine(giftRoot, x)));
             if (giftId is not null && giftImage is null && fields.TryGetProperty("giftImageUrl", out var u) &&
                 u.ValueKind == JsonValueKind.String && Uri.TryCreate(u.GetString(), UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps)
