@@ -75,6 +75,13 @@ public sealed class TiktoryTests
         var chatter = Assert.Single(report.ChatLeaderboard);
         Assert.Equal(("Kommentarkönigin Katharina von und zu Plauderhausen, Erste ihres Namens, Herrin", 0L), (chatter.Name, chatter.Likes));
         await Assert.ThrowsAsync<InvalidOperationException>(() => client.StreamStats(Key, "s-unbekannt"));
+        using var loose = new TiktoryClient(new Canned(HttpStatusCode.OK, """
+            {"id":"u","streams":[{"id":"s","peakViewers":null,"avgViewers":"41"}],
+             "stats":{"startedAt":"2026-12-01","counters":{"likes":"12"},"avgViewers":null}}
+            """u8.ToArray()));
+        Assert.Equal((0L, 0.0), (await loose.Streams(Key)).Select(s => (s.PeakViewers, s.AverageViewers)).Single());
+        var looseReport = await loose.StreamStats(Key, "s");
+        Assert.Equal((DateTimeOffset.UnixEpoch, 0L, 0.0), (looseReport.StartedAt, looseReport.Counters.Likes, looseReport.AverageViewers));
     }
 
     [Fact]

@@ -161,17 +161,17 @@ public sealed class TiktoryClient:IDisposable{
  /// <summary>
  /// Negative or non-integer values become 0.
  /// </summary>
- static long Number(JsonElement value,string property)=>value.TryGetProperty(property,out var x)&&x.TryGetInt64(out var n)?Math.Max(0,n):0;
+ static long Number(JsonElement value,string property)=>value.TryGetProperty(property,out var x)&&x.ValueKind==JsonValueKind.Number&&x.TryGetInt64(out var n)?Math.Max(0,n):0;
  /// <summary>
  /// NaN, infinities and negative values become 0.
  /// </summary>
- static double Decimal(JsonElement value,string property)=>value.TryGetProperty(property,out var x)&&x.TryGetDouble(out var n)&&double.IsFinite(n)?Math.Max(0,n):0;
+ static double Decimal(JsonElement value,string property)=>value.TryGetProperty(property,out var x)&&x.ValueKind==JsonValueKind.Number&&x.TryGetDouble(out var n)&&double.IsFinite(n)?Math.Max(0,n):0;
  static DateTimeOffset Date(JsonElement value,string property)=>value.TryGetProperty(property,out var x)&&x.ValueKind==JsonValueKind.String&&DateTimeOffset.TryParse(x.GetString(),out var n)?n:DateTimeOffset.UnixEpoch;
  /// <summary>
  /// Values at or above 10_000_000_000 are read as milliseconds, smaller ones as seconds, so both
  /// 1_700_000_000 and 1_700_000_000_000 give the same instant. Zero, negative or missing values
  /// give UnixEpoch.
  /// </summary>
- static DateTimeOffset DateUnix(JsonElement value,string property)=>value.TryGetProperty(property,out var x)&&x.TryGetInt64(out var n)&&n>0?(n>=10_000_000_000?DateTimeOffset.FromUnixTimeMilliseconds(n):DateTimeOffset.FromUnixTimeSeconds(n)):DateTimeOffset.UnixEpoch;
+ static DateTimeOffset DateUnix(JsonElement value,string property)=>value.TryGetProperty(property,out var x)&&x.ValueKind==JsonValueKind.Number&&x.TryGetInt64(out var n)&&n>0?(n>=10_000_000_000?DateTimeOffset.FromUnixTimeMilliseconds(n):DateTimeOffset.FromUnixTimeSeconds(n)):DateTimeOffset.UnixEpoch;
  public void Dispose()=>http.Dispose();
 }
