@@ -127,6 +127,17 @@ public sealed class ReceiverTests : IDisposable
         receiver.PublishSnapshot("{\"round\":2}");
         await reader.ReadLineAsync();
         Assert.Equal("data: {\"round\":2}", await reader.ReadLineAsync());
+
+        // A change published while a large snapshot is still being written is sent after it.
+        for (var i = 0; i < 100 && receiver.StreamClients == 0; i++) await Task.Delay(20);
+        receiver.PublishSnapshot($"{{\"pad\":\"{new string('x', 32 << 20)}\"}}");
+        for (var i = 0; i < 100 && receiver.StreamClients == 1; i++) await Task.Delay(20);
+        await Task.Delay(300);
+        receiver.PublishSnapshot("{\"round\":3}");
+        using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        string? line;
+        do line = await reader.ReadLineAsync(wait.Token); while (line is not null && line != "data: {\"round\":3}");
+        Assert.NotNull(line);
     }
 
     [Fact]

@@ -152,7 +152,7 @@ internal sealed partial class CastMonkeyReceiver : IDisposable
             if (changed) pollCount = pollers.Count;
         }
         if (changed) StreamClientsChanged?.Invoke();
-        pollTimer ??= new(_ => ExpirePollers(), null,
+        lock (streamGate) pollTimer ??= new(_ => ExpirePollers(), null,
             TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(2));
     }
 
@@ -374,7 +374,8 @@ internal sealed partial class CastMonkeyReceiver : IDisposable
                     // to 0.
                     var first = Interlocked.Exchange(ref streamClients, streamClients + 1) == 0;
                     if (first) StreamClientsChanged?.Invoke();
-                    changed = Task.WhenAny(streamChanged.Task, drain);
+                    // A snapshot published since the last payload was read is sent at once.
+                    changed = Task.WhenAny(streamVersion == version ? streamChanged.Task : Task.CompletedTask, drain);
                 }
                 var wake = await changed;
                 lock (streamGate)
