@@ -49,7 +49,7 @@ internal static class GameLog
         // Walks from the oldest slot down so each file moves into a slot already emptied.
         // games.log.4 goes to .5 first, then .3 to .4, and games.log goes to .1 last. At most five
         // old logs are kept, and the former .5 is deleted.
-        for (var number = 5; number > 0; number = number - 1)
+        for (var number = 5; number > 0; number--)
         {
             var source = number == 1 ? PathName : $"{PathName}.{number - 1}";
             var target = $"{PathName}.{number}";
