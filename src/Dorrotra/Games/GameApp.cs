@@ -20,7 +20,7 @@ namespace Dorrotra.Games;
 internal static class GameLog
 {
     private static readonly object Gate = new();
-    private static readonly string PathName = System.IO.Path.Combine([Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dorrotra LiveDeck", "Spielesammlung", "logs", "games.log"]);
+    private static readonly string PathName = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dorrotra LiveDeck", "Spielesammlung", "logs", "games.log");
 
     public static void Write(string area, string message)
     {
